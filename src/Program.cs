@@ -75,11 +75,10 @@ namespace InstallActions
 
 		private static void KillConfigurator()
 		{
-			// Matches any process whose name contains "Configurator", not only this product's, and
-			// kills each one found.
+			// Kills each process named "Configurator", the one that the install action starts.
 			foreach (var process in Process.GetProcesses())
 			{
-				if (process.ProcessName.Contains("Configurator"))
+				if (process.ProcessName.Equals("Configurator"))
 				{
 					try
 					{

@@ -50,13 +50,19 @@ namespace InstallActions.Tests
 		public void UninstallKillsConfiguratorsAndTriesToStopTheService()
 		{
 			string copy = Path.Combine(root, "Configurator");
+			string other = Path.Combine(root, "OtherConfigurator");
 			File.Copy("/bin/sleep", copy);
+			File.Copy("/bin/sleep", other);
 			MakeExecutable(copy);
+			MakeExecutable(other);
 			using (Process configurator = Process.Start(copy, "60"))
+			using (Process unrelated = Process.Start(other, "60"))
 			{
 				Assert.Equal(0, Run("UNINSTALL"));
 
 				Assert.True(configurator.WaitForExit(10000), "the Configurator process is still running");
+				Assert.False(unrelated.HasExited, "an unrelated process was killed");
+				unrelated.Kill();
 			}
 			Assert.Contains("Unable to stop service : " + AcombaService.Service.PLIVE_SYNC_SERVICE_NAME + " ", Log());
 		}
