@@ -36,8 +36,7 @@ namespace InstallActions
 			string configuratorPath = Path.GetDirectoryName(path) + "\\Configurator.exe";
 			configuratorPath = configuratorPath.Replace("\\\\", "\\");
 			CreateWindowsEventLog(EventLogEntryType.Information, "Starting : " + configuratorPath);			
-			// Waits five seconds before launching the configurator; the reason for this delay is
-			// not visible in this code.
+			// Waits five seconds before launching the configurator.
 			Thread.Sleep(5000);
 			try
 			{
